@@ -6,6 +6,19 @@ namespace RuleEditor
 {
     public class RepositoryItemViewModel : INotifyPropertyChanged
     {
+        public RepositoryItemViewModel(Enigma.RulesEngine.RepositoryItem item)
+            : this(item, null)
+        {
+        }
+
+        /// <summary>
+        /// A top-level folder with no items, such as "Assemblies" or "Templates".
+        /// </summary>
+        public RepositoryItemViewModel(string categoryName)
+            : this(categoryName, null, null)
+        {
+        }
+
         public RepositoryItemViewModel(Enigma.RulesEngine.RepositoryItem item, RepositoryItemViewModel parent)
         {
             switch (item.Type)
