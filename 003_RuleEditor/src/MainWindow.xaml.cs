@@ -294,6 +294,47 @@ namespace RuleEditor
         private void menuAddRuleFromTemplate_Click(object sender, RoutedEventArgs e)
         {
             WireUpFormDependencyProperties();
+
+            if (!IsCloseAllowed())
+            {
+                return;
+            }
+
+            RepositoryItemViewModel selected = treeView.SelectedItem as RepositoryItemViewModel;
+            string templateName = Interaction.InputBox("Please enter the name of the rule template.", "Add Rule from Template",
+                                                       (selected != null && selected.Type == ItemType.RuleTemplate) ? selected.Name : "NewTemplate1");
+            if (string.IsNullOrWhiteSpace(templateName))
+            {
+                return;
+            }
+
+            string itemName = Interaction.InputBox("Please enter a name for the new rule.", "Add Rule from Template", @"category\subcategory\MyRule1");
+            if (string.IsNullOrWhiteSpace(itemName))
+            {
+                return;
+            }
+
+            string theRuleName = Path.GetFileName(itemName);
+            string theCategoryName = Path.GetDirectoryName(itemName);
+
+            RepositoryItem item = new RepositoryItem()
+            {
+                Type = RepositoryItemType.Rule,
+                Category = theCategoryName,
+                Name = theRuleName
+            };
+
+            // The rule starts as a copy of the template, with its activity named after the rule
+            string templateXaml = LoadXamlFile(new RepositoryItemViewModel(new RepositoryItem() { Type = RepositoryItemType.RuleTemplate, Name = templateName }));
+            ActivityBuilder builder = XamlServices.Load(ActivityXamlServices.CreateBuilderReader(new XamlXmlReader(new StringReader(templateXaml)))) as ActivityBuilder;
+            builder.Name = theRuleName;
+
+            _repository.AddItem(item, SerializeActivityBuilder(builder));
+
+            RepositoryItemViewModel vm = _rvm.AddItem(item);
+            treeView.ItemsSource = _rvm.Children();
+
+            this.EditWorkflow(vm);
         }
 
         private void menuAddTemplate_Click(object sender, RoutedEventArgs e)
@@ -1244,8 +1285,14 @@ namespace RuleEditor
 
         private byte[] CreateEmptyActivityBuilder(string name)
         {
-            WorkflowDesigner designer = new WorkflowDesigner();
             ActivityBuilder builder = new ActivityBuilder() {Name = name};
+
+            return SerializeActivityBuilder(builder);
+        }
+
+        private byte[] SerializeActivityBuilder(ActivityBuilder builder)
+        {
+            WorkflowDesigner designer = new WorkflowDesigner();
 
             designer.Load(builder);
             designer.Flush();
