@@ -8,21 +8,14 @@ using Xunit;
 
 namespace Enigma.RulesEngine.Tests
 {
-    public class RuleEditorTests : IDisposable
+    public class RuleEditorTests : TestDirectory
     {
-        private readonly string _baseDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly FilesystemRuleRepository _repository;
 
         public RuleEditorTests()
         {
-            Directory.CreateDirectory(_baseDirectory);
-            _repository = new FilesystemRuleRepository(_baseDirectory);
+            _repository = new FilesystemRuleRepository(BaseDirectory);
             _repository.AddItem(new RepositoryItem { Type = RepositoryItemType.ExecutionPlan }, new byte[0]);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_baseDirectory, true);
         }
 
         private void AddRule(string category, string name)

@@ -7,10 +7,9 @@ using Xunit;
 
 namespace Enigma.RulesEngine.Tests
 {
-    public class RuleSetTests : IDisposable
+    public class RuleSetTests : TestDirectory
     {
         private const string Namespaces = "xmlns=\"http://schemas.microsoft.com/netfx/2009/xaml/activities\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"";
-        private readonly string _baseDirectory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly FilesystemRuleRepository _repository;
 
         public class Outcome
@@ -20,14 +19,8 @@ namespace Enigma.RulesEngine.Tests
 
         public RuleSetTests()
         {
-            Directory.CreateDirectory(_baseDirectory);
-            _repository = new FilesystemRuleRepository(_baseDirectory);
+            _repository = new FilesystemRuleRepository(BaseDirectory);
             AddPlan(_repository);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_baseDirectory, true);
         }
 
         /// <summary>
@@ -129,7 +122,7 @@ namespace Enigma.RulesEngine.Tests
         [Fact]
         public void RunsTheSameRulesFromAZipRepository()
         {
-            string path = Path.Combine(_baseDirectory, "rules.zip");
+            string path = Path.Combine(BaseDirectory, "rules.zip");
             ZipfileRuleRepository.CreateEmptyRepository(path);
             ZipfileRuleRepository repository = new ZipfileRuleRepository(path);
             AddPlan(repository);

@@ -235,6 +235,14 @@ namespace RuleEditor
                 return;
             }
 
+            AddRule(itemName, CreateEmptyActivityBuilder(Path.GetFileName(itemName)));
+        }
+
+        /// <summary>
+        /// Stores a rule named category\subcategory\Name, adds it to the tree and opens it.
+        /// </summary>
+        private void AddRule(string itemName, byte[] contents)
+        {
             string theRuleName = Path.GetFileName(itemName);
             string theCategoryName = Path.GetDirectoryName(itemName);
 
@@ -245,7 +253,7 @@ namespace RuleEditor
                 Name = theRuleName
             };
 
-            _repository.AddItem(item, CreateEmptyActivityBuilder(theRuleName));
+            _repository.AddItem(item, contents);
 
             RepositoryItemViewModel vm = _rvm.AddItem(item);
             treeView.ItemsSource = _rvm.Children();
@@ -314,27 +322,12 @@ namespace RuleEditor
                 return;
             }
 
-            string theRuleName = Path.GetFileName(itemName);
-            string theCategoryName = Path.GetDirectoryName(itemName);
-
-            RepositoryItem item = new RepositoryItem()
-            {
-                Type = RepositoryItemType.Rule,
-                Category = theCategoryName,
-                Name = theRuleName
-            };
-
             // The rule starts as a copy of the template, with its activity named after the rule
             string templateXaml = LoadXamlFile(new RepositoryItemViewModel(new RepositoryItem() { Type = RepositoryItemType.RuleTemplate, Name = templateName }));
             ActivityBuilder builder = XamlServices.Load(ActivityXamlServices.CreateBuilderReader(new XamlXmlReader(new StringReader(templateXaml)))) as ActivityBuilder;
-            builder.Name = theRuleName;
+            builder.Name = Path.GetFileName(itemName);
 
-            _repository.AddItem(item, SerializeActivityBuilder(builder));
-
-            RepositoryItemViewModel vm = _rvm.AddItem(item);
-            treeView.ItemsSource = _rvm.Children();
-
-            this.EditWorkflow(vm);
+            AddRule(itemName, SerializeActivityBuilder(builder));
         }
 
         private void menuAddTemplate_Click(object sender, RoutedEventArgs e)
