@@ -24,7 +24,7 @@ namespace System.Activities
         {
         }
 
-        [Browsable(false), DefaultValue(null)]
+        [Browsable(false)]
         public Activity Implementation { get; set; }
 
         internal virtual void InternalCacheMetadata(NativeActivityMetadata metadata)

@@ -1,7 +1,6 @@
 // Plain stand-in for the Workflow Foundation 4 runtime (System.Activities), which Mono lacks: an
 // activity defined in XAML, as a builder to edit and as a DynamicActivity to run.
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Windows.Markup;
 
 namespace System.Activities
@@ -21,7 +20,6 @@ namespace System.Activities
             get { return _properties; }
         }
 
-        [DefaultValue(null)]
         public Activity Implementation { get; set; }
     }
 

@@ -83,7 +83,7 @@ namespace System.Activities.XamlIntegration
                         {
                             if (member == XamlLanguage.Base)
                             {
-                                // Mono adds an empty xml:base, which the builder has no place for.
+                                // Mono adds an xml:base member, which the builder has no place for.
                                 while (innerReader.NodeType != XamlNodeType.EndMember)
                                 {
                                     innerReader.Read();
@@ -155,7 +155,7 @@ namespace System.Activities.XamlIntegration
             {
                 return builderType.GetMember("Properties");
             }
-            if (member.Name == "Implementation" || member == XamlLanguage.UnknownContent)
+            if (member.Name == "Implementation")
             {
                 return builderType.GetMember("Implementation");
             }
