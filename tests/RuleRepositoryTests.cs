@@ -58,11 +58,12 @@ namespace Enigma.RulesEngine.Tests
             Repository.AddItem(Rule("", "Top"), new byte[0]);
             Repository.AddItem(Rule("A", "One"), new byte[0]);
             Repository.AddItem(Rule(Path.Combine("A", "B"), "Two"), new byte[0]);
+            Repository.AddItem(Rule("AB", "Other"), new byte[0]);
 
             Assert.Equal(new[] { "One" }, Repository.ListRules("A").Select(r => r.Name));
             Assert.Equal(new[] { "One", "Two" }, Repository.ListRules("A", true).Select(r => r.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Top" }, Repository.ListRules("", false).Select(r => r.Name));
-            Assert.Equal(new[] { "One", "Top", "Two" }, Repository.ListByType(RepositoryItemType.Rule).Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "One", "Other", "Top", "Two" }, Repository.ListByType(RepositoryItemType.Rule).Select(r => r.Name).OrderBy(n => n));
             Assert.Equal(Path.Combine("A", "B"), Repository.ListRules("A", true).Single(r => r.Name == "Two").Category);
         }
 
@@ -103,6 +104,17 @@ namespace Enigma.RulesEngine.Tests
             Repository.DeleteItem(Rule(Path.Combine("A", "B"), "Only"));
 
             Assert.False(Directory.Exists(Path.Combine(BaseDirectory, "A")));
+            Assert.True(Directory.Exists(BaseDirectory));
+        }
+
+        [Fact]
+        public void ABaseFolderGivenWithATrailingSeparatorListsAndKeepsItsRules()
+        {
+            Repository = new FilesystemRuleRepository(BaseDirectory + Path.DirectorySeparatorChar);
+            Repository.AddItem(Rule("", "Top"), new byte[0]);
+
+            Assert.Equal("", Repository.ListRules().Single().Category);
+            Repository.DeleteItem(Rule("", "Top"));
             Assert.True(Directory.Exists(BaseDirectory));
         }
 

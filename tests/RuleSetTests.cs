@@ -17,6 +17,11 @@ namespace Enigma.RulesEngine.Tests
             public int Result { get; set; }
         }
 
+        public struct OutcomeValue
+        {
+            public int Result { get; set; }
+        }
+
         public RuleSetTests()
         {
             _repository = new FilesystemRuleRepository(BaseDirectory);
@@ -98,6 +103,7 @@ namespace Enigma.RulesEngine.Tests
 
             Assert.Equal(4, ruleSet.Execute<Outcome>(Amount(4)).Result);
             Assert.Equal(6, ruleSet.Execute<Outcome>(new { Amount = 6 }).Result);
+            Assert.Equal(3, ruleSet.Execute<OutcomeValue>(Amount(3)).Result);
         }
 
         [Fact]

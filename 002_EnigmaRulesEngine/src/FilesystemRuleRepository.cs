@@ -19,7 +19,9 @@ namespace Enigma.RulesEngine
 
         public FilesystemRuleRepository(string baseDirectory)
         {
-            _baseDirectory = baseDirectory;
+            // Kept in the form Path.GetDirectoryName gives for the paths under it (no trailing
+            // separator), so it matches the folders and categories derived from those paths.
+            _baseDirectory = Path.GetDirectoryName(Path.Combine(baseDirectory, ExecutionPlanPath));
         }        
         
         public IEnumerable<RepositoryItem> ListRules()
@@ -98,8 +100,8 @@ namespace Enigma.RulesEngine
             // directory or the base directory is reached.
             while ((Directory.GetFiles(path).Length == 0) && (Directory.GetDirectories(path).Length == 0))
             {
-                // Case-insensitive because Windows paths are; the match relies on the base
-                // directory being given in the same form as the derived path.
+                // Case-insensitive because Windows paths are; the constructor keeps the base
+                // directory in the same form as the derived path.
                 if (string.Compare(path, _baseDirectory, true) == 0)
                 {
                     // don't delete the root folder

@@ -138,8 +138,9 @@ namespace Enigma.RulesEngine
             IDictionary<string, object> outputs = Execute(inputArguments);
 
             // For value types default is used; for reference types a new instance is created
-            // through the new() constraint.
-            TResult result = default(TResult) != null ? default(TResult) : Activator.CreateInstance<TResult>();
+            // through the new() constraint. It is held boxed, so a struct's properties are set on
+            // the copy that is returned.
+            object result = default(TResult) != null ? default(TResult) : Activator.CreateInstance<TResult>();
             foreach (KeyValuePair<string, object> kvp in outputs)
             {
                 // Each output is assigned to the property of the same name; an output with no
@@ -147,7 +148,7 @@ namespace Enigma.RulesEngine
                 result.GetType().InvokeMember(kvp.Key, BindingFlags.SetProperty, null, result, new object[] { kvp.Value });
             }
 
-            return result;
+            return (TResult)result;
         }
 
         public TResult Execute<TResult, TArguments>(TArguments input)

@@ -112,8 +112,10 @@ namespace Enigma.RulesEngine
                 // because it can never be deleted or renamed.
                 if ((item.Type == RepositoryItemType.ExecutionPlan) && !exists)
                 {
-                    // AddItem opens the archive a second time while this instance is still open.
-                    AddItem(item, contents);
+                    // Added through this open instance; opening the archive a second time to add
+                    // it would fail to save over the file this instance holds.
+                    zip.AddEntry(pathInZip, contents);
+                    zip.Save();
                     return;
                 }
 
@@ -291,9 +293,9 @@ namespace Enigma.RulesEngine
 
                     // skip all files not in the specified directory
                     string currentDir = Path.GetDirectoryName(entry.FileName);
-                    // A prefix test, so with directory "Sales" entries under "SalesArchive" also
-                    // match when subdirectories are included.
-                    if (!currentDir.StartsWith(directory)) continue;
+                    // The separator is appended so that with directory "Sales" entries under
+                    // "SalesArchive" don't match; the empty directory is the root and holds all.
+                    if (directory != "" && !(currentDir + Path.DirectorySeparatorChar).StartsWith(directory + Path.DirectorySeparatorChar)) continue;
 
                     // skip all files in sub directories (unless includeSubdirectories is true)
                     if (!includeSubdirectories && currentDir != directory) continue;
