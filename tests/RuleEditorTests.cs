@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Enigma.RulesEngine;
 using RuleEditor;
 using RuleEditor.Config;
@@ -109,6 +110,7 @@ namespace Enigma.RulesEngine.Tests
             Assert.Equal("Zipfile", archive.Type);
             Assert.Equal("rules.zip", archive.Connection);
             Assert.Equal("rules", section.Repositories[0].Connection);
+            Assert.Same(archive, section.Repositories["ARCHIVE"]);
             Assert.Null(section.Repositories["Missing"]);
         }
 
@@ -119,6 +121,26 @@ namespace Enigma.RulesEngine.Tests
 
             Assert.Equal(new[] { "Basic", "Collections", "Error Handling" }, section.Categories.Cast<CategoryElement>().Select(c => c.Name));
             Assert.NotNull(section.Categories["Basic"].Activities["Assign"]);
+            Assert.Same(section.Categories["Basic"], section.Categories["basic"]);
+        }
+
+        [Fact]
+        public void WithoutVisualStudioTheExpressionEditorAddInIsTakenFromTheWorkingDirectory()
+        {
+            File.Copy(typeof(RuleSet).Assembly.Location, Path.Combine(BaseDirectory, "Microsoft.VisualStudio.Activities.Addin.dll"));
+            string workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = BaseDirectory;
+            try
+            {
+                MethodInfo typeResolver = typeof(ExpressionEditor).GetMethod("TypeResolver", BindingFlags.NonPublic | BindingFlags.Static);
+
+                Assert.Null(Environment.GetEnvironmentVariable("VS100COMNTOOLS"));
+                Assert.Null(typeResolver.Invoke(null, new object[] { null, "Microsoft.VisualStudio.Activities.AddIn.ExpressionEditorService", false }));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+            }
         }
 
         [Fact]

@@ -34,9 +34,8 @@ namespace RuleEditor
                   // at all.
                   ClearExecutionPlan();
 
-                  // The bytes are decoded as ASCII, so any non-ASCII characters in the XAML come
-                  // out as '?'.
-                  _executionPlan = XamlServices.Load( ActivityXamlServices.CreateBuilderReader( new XamlXmlReader( new StringReader( Encoding.ASCII.GetString( contents ) ) ) ) ) as ActivityBuilder;
+                  // The bytes are decoded as UTF-8, or as the byte-order mark says.
+                  _executionPlan = XamlServices.Load( ActivityXamlServices.CreateBuilderReader( new XamlXmlReader( new StreamReader( new MemoryStream( contents ) ) ) ) ) as ActivityBuilder;
 
                   ModelItem rulesContainer = FindRulesActivity( _executionPlan );
 

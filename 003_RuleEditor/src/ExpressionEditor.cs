@@ -280,9 +280,10 @@ namespace RuleEditor
             // loaded from the WorkflowDesigner add-ins folder.
             if (s == "Microsoft.VisualStudio.Activities.AddIn.ExpressionEditorService")
             {
-                // Requires VS100COMNTOOLS to be set.
-                var vs100Path = Environment.GetEnvironmentVariable("VS100COMNTOOLS").Replace("Tools\\", "IDE\\");
-                assembly = Assembly.LoadFrom(Path.Combine(vs100Path, "Addins", "WorkflowDesigner",
+                // Without VS100COMNTOOLS, the add-in is loaded from a path relative to the working
+                // directory, as the add-in view is.
+                var vs100Path = Environment.GetEnvironmentVariable("VS100COMNTOOLS");
+                assembly = Assembly.LoadFrom(String.IsNullOrEmpty(vs100Path) ? "Microsoft.VisualStudio.Activities.Addin.dll" : Path.Combine(vs100Path.Replace("Tools\\", "IDE\\"), "Addins", "WorkflowDesigner",
                                                                "Microsoft.VisualStudio.Activities.Addin.dll"));
             }
 
@@ -306,8 +307,8 @@ namespace RuleEditor
             // add-in assembly.
             if (assemblyName.Name.StartsWith("Microsoft.VisualStudio.Activities.AddIn"))
             {
-                var vs100Path = Environment.GetEnvironmentVariable("VS100COMNTOOLS").Replace("Tools\\", "IDE\\");
-                return Assembly.LoadFrom(Path.Combine(vs100Path, "Addins", "WorkflowDesigner",
+                var vs100Path = Environment.GetEnvironmentVariable("VS100COMNTOOLS");
+                return Assembly.LoadFrom(String.IsNullOrEmpty(vs100Path) ? "Microsoft.VisualStudio.Activities.Addin.dll" : Path.Combine(vs100Path.Replace("Tools\\", "IDE\\"), "Addins", "WorkflowDesigner",
                                                                "Microsoft.VisualStudio.Activities.Addin.dll"));
             }
             else

@@ -65,7 +65,7 @@ namespace RuleEditor
         /// <summary>
         /// Created to keep track of assemblies (reference files) stored in the repository
         /// </summary>
-        private Dictionary<int, Assembly> _allReferencedAssemblies  = new Dictionary<int, Assembly>();
+        private Dictionary<string, Assembly> _allReferencedAssemblies  = new Dictionary<string, Assembly>();
 
         private List<Assembly> _referencedAssemblies = new List<Assembly>();
         private ExecutionPlanHelper _executionPlanHelper = new ExecutionPlanHelper();
@@ -182,6 +182,9 @@ namespace RuleEditor
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                // A window that failed to initialize is not shown half-built
+                MessageBox.Show(ex.Message, "Rule Editor", MessageBoxButton.OK, MessageBoxImage.Error);
+                throw;
             }
         }
 
@@ -496,6 +499,7 @@ namespace RuleEditor
                 if (activity != null)
                 {
                     StringBuilder sb = new StringBuilder();
+                    TextWriter standardOutput = Console.Out;
 
                     using (StringWriter sw = new StringWriter(sb))
                     {
@@ -516,8 +520,7 @@ namespace RuleEditor
                         }
                     }
 
-                    // Redirect the console output back to default, we're using a MessageBox now instead of the console to show results, remember!
-                    StreamWriter standardOutput = new StreamWriter(Console.OpenStandardOutput());
+                    // Redirect the console output back to what it was, we're using a MessageBox now instead of the console to show results, remember!
                     Console.SetOut(standardOutput);
                 }
             }
@@ -551,7 +554,7 @@ namespace RuleEditor
                 // Check security permissions
                 if (vm.Type == ItemType.ReferenceAssembly && _securityPermissions.ReferenceAssemblyPermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
                 if (vm.Type == ItemType.RuleTemplate && _securityPermissions.RuleTemplatePermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
-                if (_securityPermissions.RulePermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
+                if ((vm.Type == ItemType.Rule || vm.Type == ItemType.Category) && _securityPermissions.RulePermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
 
                 if (MessageBox.Show(this, String.Format("Are you sure you want to delete {0}?", vm.Name), String.Format("Delete {0}", vm.Type), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
                 {
@@ -859,7 +862,7 @@ namespace RuleEditor
                     return;
                 }
 
-                fileBytes = ASCIIEncoding.ASCII.GetBytes(_workflowDesigner.Text);
+                fileBytes = Encoding.UTF8.GetBytes(_workflowDesigner.Text);
                 _repository.UpdateItem(CurrentRepositoryItem, fileBytes);
 
                 if (CurrentRepositoryItem.Type == RepositoryItemType.ExecutionPlan)
@@ -1224,11 +1227,12 @@ namespace RuleEditor
         {
             Assembly assembly;
 
-            int getHashCode = ASCIIEncoding.ASCII.GetString(contents).GetHashCode();
+            // Keyed by the whole contents, so only identical binaries share a loaded assembly
+            string contentsKey = Convert.ToBase64String(contents);
 
-            if (_allReferencedAssemblies.ContainsKey(getHashCode))
+            if (_allReferencedAssemblies.ContainsKey(contentsKey))
             {
-                assembly = _allReferencedAssemblies[getHashCode];
+                assembly = _allReferencedAssemblies[contentsKey];
             }
             else
             {
@@ -1239,7 +1243,7 @@ namespace RuleEditor
                 File.WriteAllBytes(tf.FilePath, contents);
                 assembly = Assembly.LoadFrom(tf.FilePath);
 
-                _allReferencedAssemblies.Add(getHashCode, assembly);
+                _allReferencedAssemblies.Add(contentsKey, assembly);
             }
 
             _referencedAssemblies.Add(assembly);
@@ -1453,9 +1457,14 @@ namespace RuleEditor
             catch (Exception ex)
             {
                 Console.WriteLine("LoadXamlFile exception: {0}:{1}", ex.GetType(), ex.Message);
+                throw;
             }
 
-            return ASCIIEncoding.ASCII.GetString(fileBytes);
+            // Decoded as UTF-8, or as the byte-order mark says
+            using (StreamReader reader = new StreamReader(new MemoryStream(fileBytes)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         private void LoadRepository(IRuleRepository repository)
@@ -1505,14 +1514,14 @@ namespace RuleEditor
         {
             byte[] fileBytes = _repository.GetContents(item);
 
-            int getHashCode = ASCIIEncoding.ASCII.GetString(fileBytes).GetHashCode();
+            string contentsKey = Convert.ToBase64String(fileBytes);
 
-            if (!_allReferencedAssemblies.ContainsKey(getHashCode))
+            if (!_allReferencedAssemblies.ContainsKey(contentsKey))
             {
                 return;
             }
 
-            Assembly assembly = _allReferencedAssemblies[getHashCode];
+            Assembly assembly = _allReferencedAssemblies[contentsKey];
 
             for (int xx = _referencedCategories.Count - 1; xx >= 0; xx--)
             {

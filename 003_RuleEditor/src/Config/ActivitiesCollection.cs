@@ -30,7 +30,7 @@ namespace RuleEditor.Config
                               return null;
                         }
 
-                        return ( ActivitiesElement ) BaseGet( name );
+                        return ( ActivitiesElement ) BaseGet( IndexOf( name ) );
                   }
             }
 

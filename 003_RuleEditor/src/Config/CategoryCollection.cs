@@ -30,7 +30,7 @@ namespace RuleEditor.Config
                               return null;
                         }
 
-                        return ( CategoryElement ) BaseGet( name );
+                        return ( CategoryElement ) BaseGet( IndexOf( name ) );
                   }
             }
 

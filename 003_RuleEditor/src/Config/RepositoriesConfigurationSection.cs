@@ -52,7 +52,7 @@ namespace RuleEditor.Config
                     return null;
                 }
 
-                return (RepositoryElement)BaseGet(name);
+                return (RepositoryElement)BaseGet(IndexOf(name));
             }
         }
 
