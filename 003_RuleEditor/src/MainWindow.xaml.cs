@@ -554,7 +554,7 @@ namespace RuleEditor
                 // Check security permissions
                 if (vm.Type == ItemType.ReferenceAssembly && _securityPermissions.ReferenceAssemblyPermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
                 if (vm.Type == ItemType.RuleTemplate && _securityPermissions.RuleTemplatePermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
-                if ((vm.Type == ItemType.Rule || vm.Type == ItemType.Category) && _securityPermissions.RulePermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
+                if (_securityPermissions.RulePermission != Config.SecurityConfigurationSection.SimplePermission.Modify) return;
 
                 if (MessageBox.Show(this, String.Format("Are you sure you want to delete {0}?", vm.Name), String.Format("Delete {0}", vm.Type), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
                 {
