@@ -78,7 +78,7 @@ namespace Enigma.RulesEngine
 
             if (!File.Exists(path))
             {
-                throw new System.IO.FileNotFoundException("Repository item not found");
+                throw new FileNotFoundException("Repository item not found");
             }
 
             File.WriteAllBytes(path, contents);
@@ -90,7 +90,7 @@ namespace Enigma.RulesEngine
 
             if (!File.Exists(path))
             {
-                throw new System.IO.FileNotFoundException("Repository item not found");
+                throw new FileNotFoundException("Repository item not found");
             }
             
             File.Delete(path);

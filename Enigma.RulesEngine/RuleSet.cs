@@ -55,9 +55,7 @@ namespace Enigma.RulesEngine
 
             // The plan is fetched from the repository on every call, so plan changes take effect
             // without reloading rules.
-            XmlDocument rules = TemplateProcessor.Process(_rules, GetExecutionPlanContents());
-
-            return rules;
+            return TemplateProcessor.Process(_rules, GetExecutionPlanContents());
         }
 
         /// <summary>
@@ -105,12 +103,11 @@ namespace Enigma.RulesEngine
 
             // Every readable public property becomes an input argument named after the property,
             // e.g. new { Amount = 5 } gives "Amount" = 5.
-            PropertyInfo[] ar = inputArguments.GetType().GetProperties();
-            foreach (PropertyInfo fi in ar)
+            foreach (PropertyInfo property in inputArguments.GetType().GetProperties())
             {
-                if (fi.CanRead)
+                if (property.CanRead)
                 {
-                    inputs.Add(fi.Name, fi.GetValue(inputArguments, null));
+                    inputs.Add(property.Name, property.GetValue(inputArguments, null));
                 }
             }
             return Execute(inputs);
@@ -121,12 +118,11 @@ namespace Enigma.RulesEngine
         {
             IDictionary<string, object> inputs = new Dictionary<string, object>();
 
-            PropertyInfo[] ar = inputArguments.GetType().GetProperties();
-            foreach (PropertyInfo fi in ar)
+            foreach (PropertyInfo property in inputArguments.GetType().GetProperties())
             {
-                if (fi.CanRead)
+                if (property.CanRead)
                 {
-                    inputs.Add(fi.Name, fi.GetValue(inputArguments, null));
+                    inputs.Add(property.Name, property.GetValue(inputArguments, null));
                 }
             }
             return Execute<TResult>(inputs);
@@ -156,12 +152,11 @@ namespace Enigma.RulesEngine
             where TArguments : class
         {
             IDictionary<string, object> inputs = new Dictionary<string, object>();
-            PropertyInfo[] ar = input.GetType().GetProperties();
-            foreach (PropertyInfo fi in ar)
+            foreach (PropertyInfo property in input.GetType().GetProperties())
             {
-                if (fi.CanRead)
+                if (property.CanRead)
                 {
-                    inputs.Add(fi.Name, fi.GetValue(input, null));
+                    inputs.Add(property.Name, property.GetValue(input, null));
                 }
             }
             return Execute<TResult>(inputs);
@@ -238,9 +233,9 @@ namespace Enigma.RulesEngine
             // All rule contents are fetched in one repository call before any are parsed.
             Byte[][] results = Repository.GetContents(items.ToArray());
 
-            foreach (Byte[] state in results)
+            foreach (Byte[] contents in results)
             {
-                LoadRule(state);
+                LoadRule(contents);
             }
 
             // Set only after every rule parsed; a failed parse leaves earlier rules added but the

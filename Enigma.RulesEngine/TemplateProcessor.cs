@@ -61,8 +61,7 @@ namespace Enigma.RulesEngine
 
             // convert it back into XML and return it
             XmlDocument result = new XmlDocument();
-            string resultText = GetXamlFromActivityBuilder(templateActivityBuilder);
-            result.LoadXml(resultText);
+            result.LoadXml(GetXamlFromActivityBuilder(templateActivityBuilder));
 
             return result;
         }
@@ -74,7 +73,7 @@ namespace Enigma.RulesEngine
 
             using (StringWriter sw = new StringWriter())
             {
-                using (System.Xml.XmlTextWriter xmlTextWriter = new System.Xml.XmlTextWriter(sw))
+                using (XmlTextWriter xmlTextWriter = new XmlTextWriter(sw))
                 {
                     xml.WriteTo(xmlTextWriter);
                     xamlRule = sw.ToString();
@@ -85,9 +84,7 @@ namespace Enigma.RulesEngine
 
             // The builder reader is needed so the template keeps its arguments and members as an
             // ActivityBuilder instead of becoming a compiled activity.
-            ActivityBuilder template = XamlServices.Load(ActivityXamlServices.CreateBuilderReader(xamlReader)) as ActivityBuilder;
-
-            return template;
+            return XamlServices.Load(ActivityXamlServices.CreateBuilderReader(xamlReader)) as ActivityBuilder;
         }
 
         private static Activity GetActivityFromXml(XmlDocument xml)

@@ -177,18 +177,18 @@ namespace Enigma.RulesEngine
                     throw new FileNotFoundException("Repository item not found");
                 }
 
-                ZipEntry rule = zip[pathInZip];
-                Byte[] state;
+                ZipEntry entry = zip[pathInZip];
+                Byte[] contents;
 
                 using (MemoryStream stream = new MemoryStream())
                 {
-                    rule.Extract(stream);
-                    state = stream.ToArray();
+                    entry.Extract(stream);
+                    contents = stream.ToArray();
                 }
 
                 zip.RemoveEntry(pathInZip);
                 // Throws if an entry already exists at the new path, before anything is saved.
-                zip.AddEntry(newPathInZip, state);
+                zip.AddEntry(newPathInZip, contents);
                 zip.Save();
             }
         }
@@ -204,11 +204,11 @@ namespace Enigma.RulesEngine
                     throw new FileNotFoundException("Repository item not found");
                 }
 
-                ZipEntry rule = zip[pathInZip];
+                ZipEntry entry = zip[pathInZip];
 
                 using (MemoryStream stream = new MemoryStream())
                 {
-                    rule.Extract(stream);
+                    entry.Extract(stream);
                     return stream.ToArray();
                 }
             }
@@ -233,10 +233,10 @@ namespace Enigma.RulesEngine
                         throw new FileNotFoundException("Repository item not found");
                     }
 
-                    ZipEntry rule = zip[pathInZip];
+                    ZipEntry entry = zip[pathInZip];
                     using (MemoryStream stream = new MemoryStream())
                     {
-                        rule.Extract(stream);
+                        entry.Extract(stream);
                         byteArrays.Add(stream.ToArray());
                     }
                 }
