@@ -68,16 +68,16 @@ namespace RuleEditor
                               return false;
                         }
 
-                        DynamicActivityProperty propType = builder.Properties[ arg.Name ];
+                        DynamicActivityProperty property = builder.Properties[ arg.Name ];
 
-                        if( propType == null )
+                        if( property == null )
                         {
                               return false;
                         }
 
                         // Each property must be a generic argument type such as InOutArgument<T>,
                         // and only T is compared; the direction is ignored.
-                        if( propType.Type.GetGenericArguments()[ 0 ] != arg.Type )
+                        if( property.Type.GetGenericArguments()[ 0 ] != arg.Type )
                         {
                               return false;
                         }
@@ -114,7 +114,7 @@ namespace RuleEditor
 
                   foreach( KeyValuePair<string, RuleArgument> kvp in _ruleArguments )
                   {
-                        RuleArgument newArgument = kvp.Value;
+                        RuleArgument oldArgument = kvp.Value;
                         
                         if( !ruleArguments.ContainsKey( kvp.Key ) )
                         {
@@ -123,7 +123,7 @@ namespace RuleEditor
 
                         // Keys are names, so the name check below only differs if keys and names
                         // drift apart.
-                        RuleArgument oldArgument = ruleArguments[ kvp.Key ];
+                        RuleArgument newArgument = ruleArguments[ kvp.Key ];
 
                         if( newArgument.Name != oldArgument.Name )
                         {
@@ -192,7 +192,7 @@ namespace RuleEditor
                   {
                         // The inner scopes are visited first, so the nearest declaration of a name
                         // wins over outer ones with the same name.
-                        arguments = new Dictionary<string, ExecutionPlanHelper.RuleArgument>();
+                        arguments = new Dictionary<string, RuleArgument>();
                   }
 
                   if( item == null )

@@ -274,11 +274,11 @@ namespace RuleEditor
         /// Use with this assembly resolver when trying to resolve types in 
         /// DLLs that are not installed in the GAC but are loaded through add-ins.
         /// </summary>
-        static Type TypeResolver(Assembly assembly, string s, bool arg3)
+        static Type TypeResolver(Assembly assembly, string typeName, bool ignoreCase)
         {
             // For this one type, the assembly passed in is ignored and the add-in assembly is
             // loaded from the WorkflowDesigner add-ins folder.
-            if (s == "Microsoft.VisualStudio.Activities.AddIn.ExpressionEditorService")
+            if (typeName == "Microsoft.VisualStudio.Activities.AddIn.ExpressionEditorService")
             {
                 // Without VS100COMNTOOLS, the add-in is loaded from a path relative to the working
                 // directory, as the add-in view is.
@@ -289,10 +289,10 @@ namespace RuleEditor
 
             if (assembly != null)
             {
-                return assembly.GetType(s);
+                return assembly.GetType(typeName);
             }
 
-            return Type.GetType(s);
+            return Type.GetType(typeName);
         }
 
         /// <summary>

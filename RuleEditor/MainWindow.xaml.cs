@@ -293,7 +293,7 @@ namespace RuleEditor
                 else
                 {
                     _repository.AddItem(item, fileBytes);
-                    RepositoryItemViewModel vm = _rvm.AddItem(item);
+                    _rvm.AddItem(item);
                     treeView.ItemsSource = _rvm.Children();
                 }
 
@@ -725,7 +725,7 @@ namespace RuleEditor
             // enable the save menu item.
             if (allowSave && this.IsModified)
             {
-                SaveMenuEnabled = true;;
+                SaveMenuEnabled = true;
             }
             else
             {
@@ -849,8 +849,8 @@ namespace RuleEditor
                 {
                     if (_executionPlanHelper.RemovedOrRenamedVariables(this._workflowDesigner.Text))
                     {
-                        MessageBoxResult pickByeBye = MessageBox.Show("Are you sure you want to update the execution plan? You have removed or renamed arguments! This may break existing rules and rule templates.", "Save?", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                        if (pickByeBye == MessageBoxResult.No)
+                        MessageBoxResult answer = MessageBox.Show("Are you sure you want to update the execution plan? You have removed or renamed arguments! This may break existing rules and rule templates.", "Save?", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                        if (answer == MessageBoxResult.No)
                         {
                             return;
                         }  
@@ -1350,14 +1350,14 @@ namespace RuleEditor
 
             InitializeDesigner();
 
-            ActivityBuilder a = XamlServices.Load(ActivityXamlServices.CreateBuilderReader(new XamlXmlReader(new StringReader(xamlFile)))) as ActivityBuilder;
+            ActivityBuilder builder = XamlServices.Load(ActivityXamlServices.CreateBuilderReader(new XamlXmlReader(new StringReader(xamlFile)))) as ActivityBuilder;
 
             if (item.Type != ItemType.ExecutionPlan)
             {
-                _executionPlanHelper.PopulateArguments(a);
+                _executionPlanHelper.PopulateArguments(builder);
             }
 
-            _workflowDesigner.Load(a);
+            _workflowDesigner.Load(builder);
 
             this.InsertSaveButtonInDesigner(_workflowDesigner.View);
 
@@ -1523,13 +1523,13 @@ namespace RuleEditor
 
             Assembly assembly = _allReferencedAssemblies[contentsKey];
 
-            for (int xx = _referencedCategories.Count - 1; xx >= 0; xx--)
+            for (int categoryIndex = _referencedCategories.Count - 1; categoryIndex >= 0; categoryIndex--)
             {
-                ToolboxCategory cat = _referencedCategories.ElementAt(xx).Value;
-                string catKey = _referencedCategories.ElementAt(xx).Key;
-                for (int zz = cat.Tools.Count - 1; zz >= 0; zz--)
+                ToolboxCategory cat = _referencedCategories.ElementAt(categoryIndex).Value;
+                string catKey = _referencedCategories.ElementAt(categoryIndex).Key;
+                for (int toolIndex = cat.Tools.Count - 1; toolIndex >= 0; toolIndex--)
                 {
-                    ToolboxItemWrapper tbItem = cat.Tools.ElementAt(zz);
+                    ToolboxItemWrapper tbItem = cat.Tools.ElementAt(toolIndex);
                     if (tbItem.Type.Assembly == assembly)
                     {
                         cat.Tools.Remove(tbItem);

@@ -283,8 +283,7 @@ namespace RuleEditor
 
         public RepositoryItemViewModel AddItem(Enigma.RulesEngine.RepositoryItem item)
         {
-            RepositoryItemViewModel repositoryItemViewModel = new RepositoryItemViewModel(item, this);
-            return AddItem(repositoryItemViewModel);
+            return AddItem(new RepositoryItemViewModel(item, this));
         }
 
         public RepositoryItemViewModel AddItem(RepositoryItemViewModel item)

@@ -130,11 +130,11 @@ namespace RuleEditor
             }
             if (item.Type == ItemType.Category)
             {
-                foreach (var rule in _categories)
+                foreach (var category in _categories)
                 {
-                    if (item.Equals(rule))
+                    if (item.Equals(category))
                     {
-                        _categories.Remove(rule);
+                        _categories.Remove(category);
                         return;
                     }
                 }
@@ -208,16 +208,14 @@ namespace RuleEditor
                 {
                     if (ruleCategories.Length == 1)
                     {
-                        var newItem = category.AddItem(rule);
                         //the rule is already sorted, there is no reason to sort it again
-                        return newItem;
+                        return category.AddItem(rule);
                     }
                     else
                     {
                         var remainingRuleCategories = new List<string>(ruleCategories);
-                        remainingRuleCategories.RemoveAt(0);;
-                        var newItem = AddRule(remainingRuleCategories.ToArray(), category.Categories, rule, category);
-                        return newItem;
+                        remainingRuleCategories.RemoveAt(0);
+                        return AddRule(remainingRuleCategories.ToArray(), category.Categories, rule, category);
                     }
                 }
             }
